@@ -5,11 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.Security.Permissions;
 using System.Xml.Serialization;
-using Solnetec.LocationManager.Anwendung.Extensions;
-using Solnetec.LocationManager.Anwendung.Reflection;
-using Solnetec.LocationManager.Sicherheit;
 using Solnetec.LocationManager.Sicherheit.Base;
-using Solnetec.LocationManager.Sicherheit.ObjektDaten;
 
 namespace Solnetec.LocationManager.Anwendung.Daten
 {

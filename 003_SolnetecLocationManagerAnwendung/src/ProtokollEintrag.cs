@@ -1,0 +1,9 @@
+namespace Solnetec.LocationManager.Anwendung.Daten
+{
+    /// <summary>
+    /// Ein Eintrag der ProtokollEintragListe.
+    /// </summary>
+    public class ProtokollEintrag
+    {
+    }
+}
