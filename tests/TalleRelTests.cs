@@ -47,6 +47,8 @@ namespace Tests
         {
             Assert.Equal("Anmeldung erfolgreich", Verbinden(kasse));
             Assert.Equal("FEHLER Anmeldung fehlerhaft!", Verbinden(new TALLEREL(), "654321"));
+            terminal.Stop();
+            Assert.StartsWith("FEHLER Verbindungsfehler: ", Verbinden(new TALLEREL()));
         }
 
         [Fact]
