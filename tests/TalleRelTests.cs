@@ -36,6 +36,8 @@ namespace Tests
             return Encoding.ASCII.GetString(bytes, 3, bytes.Length - 3);
         }
 
+        static string BelegNr(string hex) => Regex.Match(Belegtext(hex), @"Beleg-Nr\. (\d{4})").Groups[1].Value;
+
         [Fact]
         public void Zahlung_ohne_Verbinden_meldet_nicht_verbunden()
         {
@@ -63,7 +65,7 @@ namespace Tests
         public void Storno_des_Belegs_und_einer_unbekannten_Nummer()
         {
             Verbinden(kasse);
-            string belegNr = Regex.Match(Belegtext(kasse.Zahlung(12.34m)), @"Beleg-Nr\. (\d{4})").Groups[1].Value;
+            string belegNr = BelegNr(kasse.Zahlung(12.34m));
             string storno = Belegtext(kasse.Storno(belegNr));
             Assert.Contains("STORNO", storno);
             Assert.Contains("Beleg-Nr. " + belegNr, storno);
@@ -75,7 +77,7 @@ namespace Tests
         public void Tagesabschluss_zaehlt_den_Tag_ohne_Storno_und_trennt()
         {
             Verbinden(kasse);
-            string ersteNr = Regex.Match(Belegtext(kasse.Zahlung(12.34m)), @"Beleg-Nr\. (\d{4})").Groups[1].Value;
+            string ersteNr = BelegNr(kasse.Zahlung(12.34m));
             kasse.Zahlung(5m);
             kasse.Zahlung(2.5m);
             kasse.Storno(ersteNr);

@@ -2,7 +2,6 @@
 // ihr gegeben wird (Schlüssel, Kinder, Ausschnitt), mit den Mitgliedern, die MainWindow aufruft.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -15,8 +14,8 @@ namespace Microsoft.Maps.MapControl.WPF
         public List<UIElement> Children { get; } = new List<UIElement>();
         public string Mode { get; set; }
         public double ZoomLevel { get; set; } = 1;
-        public double Heading { get; set; }
-        public Location Center { get; set; } = new Location();
+        public Location Center { get; private set; }
+        public LocationCollection Ausschnitt { get; private set; }
 
         public void SetView(Location center, double zoomLevel)
         {
@@ -24,12 +23,10 @@ namespace Microsoft.Maps.MapControl.WPF
             ZoomLevel = zoomLevel;
         }
 
-        // Mitte der Orte; Rand und Zoom passen sich bei einer gezeichneten Karte an, hier nicht.
+        // Behält nur die Orte, die zu zeigen sind; ohne gezeichnete Karte gibt es keinen Zoom dazu.
         public void SetView(LocationCollection locations, Thickness margin, double heading)
         {
-            Center = new Location((locations.Min(l => l.Latitude) + locations.Max(l => l.Latitude)) / 2,
-                (locations.Min(l => l.Longitude) + locations.Max(l => l.Longitude)) / 2);
-            Heading = heading;
+            Ausschnitt = locations;
         }
     }
 
