@@ -166,7 +166,9 @@ namespace TalleRel
                     bool weiterbutton = true;
                     if (stream.DataAvailable && weiterbutton != false)
                     {
-                        Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
+                        // Only the 3-byte acknowledgment is read here. A completion that came in
+                        // the same packet stays in the stream for the second read below.
+                        Int32 readbytes2 = stream.Read(readbytes, 0, 3);
 
                         string rData = BitConverter.ToString(readbytes, 0, readbytes2);
 
@@ -197,9 +199,8 @@ namespace TalleRel
 
                     }
 
-                    // starttime is not reset, so this second wait has already used up the 2
-                    // seconds whenever the first wait took that long. In that case it falls
-                    // straight through to "Keine Daten".
+                    // The second message gets its own 2 seconds from the first reply on.
+                    starttime = DateTime.Now;
                     while (!stream.DataAvailable)
                     {
                         difference = DateTime.Now.Subtract(starttime);
@@ -242,6 +243,10 @@ namespace TalleRel
 
                 }
                 catch (SocketException err)
+                {
+                    returnmessage = "FEHLER: " + err.Message;
+                }
+                catch (IOException err)
                 {
                     returnmessage = "FEHLER: " + err.Message;
                 }
@@ -323,6 +328,7 @@ namespace TalleRel
                             }
                             // This reconnect sends no login, so it relies on the terminal
                             // accepting a command on a fresh connection.
+                            client.Close();
                             client = new TcpClient(terminalip, terminalport);
                             stream = client.GetStream();
                             stream.Write(concatarray, 0, concatarray.Length);
@@ -353,7 +359,8 @@ namespace TalleRel
                     {
                         readbytes = new Byte[128];
 
-                        Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
+                        // Only the 3-byte acknowledgment; a message sent with it is left for the loop.
+                        Int32 readbytes2 = stream.Read(readbytes, 0, 3);
 
                         string rData = BitConverter.ToString(readbytes, 0, readbytes2);
 
@@ -611,6 +618,7 @@ namespace TalleRel
                                             {
                                                 Logging("FEHLER Client inaktiv - Neuverbindung:");
                                             }
+                                            client.Close();
                                             client = new TcpClient(terminalip, terminalport);
                                             stream = client.GetStream();
                                             stream.Write(sendbytes2, 0, sendbytes2.Length);
@@ -666,6 +674,7 @@ namespace TalleRel
                                         {
                                             Logging("FEHLER Client inaktiv - Neuverbindung:");
                                         }
+                                        client.Close();
                                         client = new TcpClient(terminalip, terminalport);
                                         stream = client.GetStream();
                                         stream.Write(sendbytes2, 0, sendbytes2.Length);
@@ -701,6 +710,7 @@ namespace TalleRel
                                         {
                                             Logging("FEHLER Client inaktiv - Neuverbindung:");
                                         }
+                                        client.Close();
                                         client = new TcpClient(terminalip, terminalport);
                                         stream = client.GetStream();
                                         stream.Write(sendbytes2, 0, sendbytes2.Length);
@@ -726,6 +736,14 @@ namespace TalleRel
                 {
                     returnmessage = "FEHLER: " + err.Message;
 
+                }
+                catch (IOException err)
+                {
+                    returnmessage = "FEHLER: " + err.Message;
+                }
+                catch (InvalidOperationException err)
+                {
+                    returnmessage = "FEHLER: " + err.Message;
                 }
             }
             else
@@ -828,6 +846,7 @@ namespace TalleRel
                             {
                                 Logging("FEHLER Client inaktiv - Neuverbindung:");
                             }
+                            client.Close();
                             client = new TcpClient(terminalip, terminalport);
                             stream = client.GetStream();
                             stream.Write(concatarray, 0, concatarray.Length);
@@ -858,7 +877,8 @@ namespace TalleRel
                     {
                         readbytes = new Byte[128];
 
-                        Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
+                        // Only the 3-byte acknowledgment; a message sent with it is left for the loop.
+                        Int32 readbytes2 = stream.Read(readbytes, 0, 3);
 
                         string rData = BitConverter.ToString(readbytes, 0, readbytes2);
 
@@ -995,8 +1015,7 @@ namespace TalleRel
 
                                     weiterbutton = false;
                                 }
-                                // Unlike Zahlung, this branch sends no 80-00-00 acknowledgment
-                                // after an error message.
+                                // As in Zahlung, the error message is acknowledged with 80-00-00.
                                 if (rData.Substring(0, 5) == "06-1E")//Fehlercodes
                                 {
                                     string tmpcode = "";
@@ -1043,6 +1062,17 @@ namespace TalleRel
                                         Logging(returnmessage);
                                     }
 
+                                    byte[] sendbytes2 = new byte[3];
+                                    sendbytes2[0] = 0x80;
+                                    sendbytes2[1] = 0x00;
+                                    sendbytes2[2] = 0x00;
+
+                                    stream.Write(sendbytes2, 0, sendbytes2.Length);
+                                    if (logaktiv)
+                                    {
+                                        Logging(BitConverter.ToString(sendbytes2));
+                                    }
+
                                     weiterbutton = false;
                                 }
                             }
@@ -1086,6 +1116,7 @@ namespace TalleRel
                                         {
                                             Logging("FEHLER Client inaktiv - Neuverbindung:");
                                         }
+                                        client.Close();
                                         client = new TcpClient(terminalip, terminalport);
                                         stream = client.GetStream();
                                         stream.Write(sendbytes2, 0, sendbytes2.Length);
@@ -1121,6 +1152,7 @@ namespace TalleRel
                                         {
                                             Logging("FEHLER Client inaktiv - Neuverbindung:");
                                         }
+                                        client.Close();
                                         client = new TcpClient(terminalip, terminalport);
                                         stream = client.GetStream();
                                         stream.Write(sendbytes2, 0, sendbytes2.Length);
@@ -1146,6 +1178,14 @@ namespace TalleRel
                 {
                     returnmessage = "FEHLER: " + err.Message;
 
+                }
+                catch (IOException err)
+                {
+                    returnmessage = "FEHLER: " + err.Message;
+                }
+                catch (InvalidOperationException err)
+                {
+                    returnmessage = "FEHLER: " + err.Message;
                 }
             }
             else
@@ -1262,10 +1302,9 @@ namespace TalleRel
                                     }
                                 }
                                 // Characters 12 and 13 are byte 4. A 06-0F message shorter than 5
-                                // bytes makes Substring throw, and the catch turns that into
-                                // "FEHLER bei Tagesabschluss". The check runs before the generic
+                                // bytes carries no update flag. The check runs before the generic
                                 // 06-0F check, but both run on the same message.
-                                if (rData.Substring(0, 5) == "06-0F"  && rData.Substring(12,2) == "E0")//Software Update
+                                if (rData.Substring(0, 5) == "06-0F"  && rData.Length >= 14 && rData.Substring(12,2) == "E0")//Software Update
                                 {                                    
                                     isconnected = false;
                                     // This flag makes a failing reconnect in Verbinden report that
@@ -1469,18 +1508,16 @@ namespace TalleRel
                 // disconnected.
                 isconnected = false;
 
-                byte[] sendbytes = new byte[4];
+                byte[] sendbytes = new byte[3];
                 sendbytes[0] = 0x06;
                 sendbytes[1] = 0x02;
-                sendbytes[2] = 0x07;
-                sendbytes[3] = 0x04;
-
-                stream = client.GetStream();
+                sendbytes[2] = 0x00;
 
                 var stringdata = BitConverter.ToString(sendbytes);
 
                 try
                 {
+                    stream = client.GetStream();
                     stream.Write(sendbytes, 0, sendbytes.Length);
 
                     if (logaktiv)
@@ -1504,14 +1541,23 @@ namespace TalleRel
                             Logging("FEHLER Client inaktiv - Neuverbindung:");
                         }
                         // A reconnect here serves only to send the log-off message, and that
-                        // connection is then closed just below.
-                        client = new TcpClient(terminalip, terminalport);
-                        stream = client.GetStream();
-                        stream.Write(sendbytes, 0, sendbytes.Length);
-
-                        if (logaktiv)
+                        // connection is then closed just below. When the terminal is gone, there
+                        // is nothing left to log off from.
+                        client.Close();
+                        try
                         {
-                            Logging(BitConverter.ToString(sendbytes));
+                            client = new TcpClient(terminalip, terminalport);
+                            stream = client.GetStream();
+                            stream.Write(sendbytes, 0, sendbytes.Length);
+
+                            if (logaktiv)
+                            {
+                                Logging(BitConverter.ToString(sendbytes));
+                            }
+                        }
+                        catch
+                        {
+
                         }
                     }
 

@@ -113,13 +113,13 @@ namespace ZvtTerminal
             {
                 Senden(s, 0x80, 0x00, 0x00);
                 Thread.Sleep(Pause);
-                Senden(s, 0x06, 0x0F, 0x00);
+                SendenMitQuittung(s, 0x06, 0x0F, 0x00);
             }
             else
             {
                 Senden(s, 0x84, 0x00, 0x00);
                 Thread.Sleep(Pause);
-                Senden(s, 0x06, 0x1E, 0x01, 0x83);
+                SendenMitQuittung(s, 0x06, 0x1E, 0x01, 0x83);
             }
         }
 
@@ -131,7 +131,7 @@ namespace ZvtTerminal
             Thread.Sleep(Pause);
             if (cent > limit * 100)
             {
-                Senden(s, 0x06, 0x1E, 0x01, 0xC3);
+                SendenMitQuittung(s, 0x06, 0x1E, 0x01, 0xC3);
                 return;
             }
             Buchung b;
@@ -143,7 +143,7 @@ namespace ZvtTerminal
             SendenMitQuittung(s, 0x04, 0xFF, 0x00);
             SendenMitQuittung(s, 0x04, 0x0F, 0x02, 0x27, 0x00);
             SendenMitQuittung(s, Beleg("ZAHLUNG", "Beleg-Nr. " + b.BelegNr, "Betrag " + Euro(cent)));
-            Senden(s, 0x06, 0x0F, 0x00);
+            SendenMitQuittung(s, 0x06, 0x0F, 0x00);
         }
 
         void Stornieren(NetworkStream s, byte[] n)
@@ -163,11 +163,11 @@ namespace ZvtTerminal
             }
             if (b == null)
             {
-                Senden(s, 0x06, 0x1E, 0x01, 0x64);
+                SendenMitQuittung(s, 0x06, 0x1E, 0x01, 0x64);
                 return;
             }
             SendenMitQuittung(s, Beleg("STORNO", "Beleg-Nr. " + b.BelegNr, "Betrag " + Euro(b.Cent)));
-            Senden(s, 0x06, 0x0F, 0x00);
+            SendenMitQuittung(s, 0x06, 0x0F, 0x00);
         }
 
         void Abschliessen(NetworkStream s)
@@ -180,7 +180,7 @@ namespace ZvtTerminal
                 tag.Clear();
             }
             SendenMitQuittung(s, Beleg("TAGESABSCHLUSS", "Anzahl " + gebucht.Count, "Summe " + Euro(gebucht.Sum(t => t.Cent))));
-            Senden(s, 0x06, 0x0F, 0x00);
+            SendenMitQuittung(s, 0x06, 0x0F, 0x00);
         }
 
         void Wiederholen(NetworkStream s)
@@ -191,7 +191,7 @@ namespace ZvtTerminal
             {
                 SendenMitQuittung(s, beleg);
             }
-            Senden(s, 0x06, 0x0F, 0x00);
+            SendenMitQuittung(s, 0x06, 0x0F, 0x00);
         }
 
         byte[] Beleg(params string[] zeilen)
@@ -206,7 +206,8 @@ namespace ZvtTerminal
 
         static void Senden(NetworkStream s, params byte[] n) => s.Write(n, 0, n.Length);
 
-        // Für Nachrichten, die TALLEREL mit 80-00-00 quittiert: erst nach der Quittung geht es weiter.
+        // Wie ein echtes Terminal wartet es auf die Quittung 80-00-00 jeder Nachricht 06-.. und auf jene,
+        // die TALLEREL mit 80-00-00 quittiert: erst danach geht es weiter.
         static void SendenMitQuittung(NetworkStream s, params byte[] n)
         {
             Senden(s, n);
