@@ -38,7 +38,8 @@ namespace TIM_Bankomat_DLL
                 settings.LogComm = "FINEST";
                 settings.IntegratorId = "YOUR-INTEGRATOR-ID";
                 // The terminal is built from the settings as they stand now, so every setting must
-                // be assigned before this line.
+                // be assigned before this line. A terminal from an earlier call is released first.
+                terminal?.Dispose();
                 terminal = new Terminal(settings);
                 EcrInfo ecrInfo = new EcrInfo();
                 ecrInfo.EcrInfoArchitecture = "PC";
@@ -98,6 +99,10 @@ namespace TIM_Bankomat_DLL
                 }
 
 
+            }
+            catch (Exception ex)
+            {
+                return ("FEHLER " + ex.ToString());
             }
 
 
