@@ -721,10 +721,9 @@ namespace Solnetec.LocationManager
 
                 index++;
             }
-            // The indices are collected in ascending order and removed one after another, so every
-            // removal shifts the later children forward by one. With two lines at indices 5 and 6,
-            // the second RemoveAt(6) no longer hits the right element, and an index out of range
-            // is swallowed by the empty catch.
+            // The indices are collected in ascending order and removed from the last one back, so no
+            // removal shifts a child that is still to be removed.
+            line_remove_indices.Reverse();
             foreach (int ix in line_remove_indices)
             {
                 try
@@ -830,8 +829,8 @@ namespace Solnetec.LocationManager
         private void Zeileneinfäreben()
         {
 
-            // ItemsSource must hold MyDatagridarray items. Rows that are not generated
-            // (virtualised) have row == null, and the exception is swallowed.
+            // ItemsSource must hold MyDatagridarray items. Row virtualisation is off in
+            // MainWindow.xaml, so every row has its container here.
             foreach (MyDatagridarray item in this.DataGridOrte.ItemsSource)
             {
                 DataGridRow row = this.DataGridOrte.ItemContainerGenerator.ContainerFromItem(item) as DataGridRow;

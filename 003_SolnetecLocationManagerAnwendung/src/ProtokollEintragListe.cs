@@ -18,8 +18,8 @@ namespace Solnetec.LocationManager.Anwendung.Daten
             if (CollectionChanged != null)
             {
                 // Only the last subscriber's target is checked; if it has a Dispatcher property,
-                // the whole handler list is posted through it.
-                PropertyInfo prop = CollectionChanged.Target.GetType().GetProperty("Dispatcher");
+                // the whole handler list is posted through it. A static handler has no target.
+                PropertyInfo prop = CollectionChanged.Target?.GetType().GetProperty("Dispatcher");
                 if (prop != null)
                 {
                     object dispatcher = prop.GetValue(CollectionChanged.Target, null);
