@@ -92,7 +92,7 @@ namespace Tests
             Thread.Sleep(200);
         }
 
-        // Anmeldung mit Quittung und Abschluss; gibt TALLEREL's Quittung des Abschlusses zurück.
+        // Anmeldung mit Quittung und Abschluss; gibt TALLERELs Quittung des Abschlusses zurück.
         static string Anmelden(Socket s, int warten = 0)
         {
             Empfangen(s, 19);
