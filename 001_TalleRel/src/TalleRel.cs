@@ -47,7 +47,7 @@ namespace TalleRel
             zvtpassw3 = Convert.ToByte(passwstr3, 16);
 
             terminalip = myIpAdresse;
-            terminalport = Convert.ToInt32(myPort);
+            terminalport = myPort;
 
             logaktiv = logging;
 
@@ -140,8 +140,6 @@ namespace TalleRel
                     stream = client.GetStream();
                     stream.Write(sendbytes, 0, sendbytes.Length);
 
-                    string stringdata = BitConverter.ToString(sendbytes);
-
                     if (logaktiv)
                     {
                         Logging(MaskedHex(sendbytes, 3));
@@ -161,16 +159,14 @@ namespace TalleRel
                     }
 
                     byte[] readbytes = new Byte[32];
-                    String responsedata = String.Empty;
 
-                    bool weiterbutton = true;
-                    if (stream.DataAvailable && weiterbutton != false)
+                    if (stream.DataAvailable)
                     {
                         // Only the 3-byte acknowledgment is read here. A completion that came in
                         // the same packet stays in the stream for the second read below.
-                        Int32 readbytes2 = stream.Read(readbytes, 0, 3);
+                        Int32 readcount = stream.Read(readbytes, 0, 3);
 
-                        string rData = BitConverter.ToString(readbytes, 0, readbytes2);
+                        string rData = BitConverter.ToString(readbytes, 0, readcount);
 
                         // Only the first two reply bytes are compared. "80-00" counts as
                         // acceptance. A reply shorter than 2 bytes makes Substring throw an
@@ -207,12 +203,12 @@ namespace TalleRel
                         if (difference.TotalSeconds >= 2)
                             break;
                     }
-                    if (stream.DataAvailable && weiterbutton != false)
+                    if (stream.DataAvailable)
                     {
                         readbytes = new Byte[32];
 
-                        Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
-                        string rData = BitConverter.ToString(readbytes, 0, readbytes2);
+                        Int32 readcount = stream.Read(readbytes, 0, readbytes.Length);
+                        string rData = BitConverter.ToString(readbytes, 0, readcount);
                         if (logaktiv)
                         {
                             Logging(rData);
@@ -281,8 +277,6 @@ namespace TalleRel
                         Logging("ZAHLUNG BEGINNT");
                     }
 
-                    decimal betrag = meinbetrag;
-
                     //Auftrag Zahlung senden           
                     byte[] sendbytes = new byte[4];
                     sendbytes[0] = 0x06;
@@ -290,14 +284,12 @@ namespace TalleRel
                     sendbytes[2] = 0x07;
                     sendbytes[3] = 0x04;
 
-                    byte[] bytebetrag = DecimalToBcd(betrag);
+                    byte[] bytebetrag = DecimalToBcd(meinbetrag);
                     // The final message is the 4-byte header followed by the 6 BCD amount bytes,
                     // 10 bytes in total.
                     byte[] concatarray = sendbytes.Concat(bytebetrag).ToArray();
 
                     stream = client.GetStream();
-
-                    string stringdata = BitConverter.ToString(concatarray);
 
                     // If the write fails and the client reports it is disconnected, the method
                     // reconnects once and resends the same bytes. If it still reports connected,
@@ -352,29 +344,28 @@ namespace TalleRel
                     }
 
                     byte[] readbytes = new Byte[128];
-                    String responsedata = String.Empty;
 
-                    bool weiterbutton = true;
-                    if (stream.DataAvailable && weiterbutton != false)
+                    bool weiter = true;
+                    if (stream.DataAvailable && weiter != false)
                     {
                         readbytes = new Byte[128];
 
                         // Only the 3-byte acknowledgment; a message sent with it is left for the loop.
-                        Int32 readbytes2 = stream.Read(readbytes, 0, 3);
+                        Int32 readcount = stream.Read(readbytes, 0, 3);
 
-                        string rData = BitConverter.ToString(readbytes, 0, readbytes2);
+                        string rData = BitConverter.ToString(readbytes, 0, readcount);
 
                         if (logaktiv)
                         {
                             Logging(rData);
                         }
-                        // Anything other than 80-00 at the start clears weiterbutton. The main
+                        // Anything other than 80-00 at the start clears weiter. The main
                         // loop then reads nothing and runs until the 140-second limit, firing the
                         // 80-second abort on the way.
                         if (rData.Substring(0, 5) != "80-00")
                         {
                             returnmessage = "FEHLER Zahlungsanforderung fehlerhaft!";
-                            weiterbutton = false;
+                            weiter = false;
                             if (logaktiv)
                             {
                                 Logging(returnmessage);
@@ -394,7 +385,7 @@ namespace TalleRel
                     else
                     {
                         returnmessage = "FEHLER Zahlungsanforderung keine Antwort erhalten! Bitte wiederholen.";
-                        weiterbutton = false;
+                        weiter = false;
                         if (logaktiv)
                         {
                             Logging(returnmessage);
@@ -417,16 +408,13 @@ namespace TalleRel
 
                         if (stream.DataAvailable)
                         {
-                            if (weiterbutton)
+                            if (weiter)
                             {
                                 readbytes = new Byte[2048];
 
-                                Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
+                                Int32 readcount = stream.Read(readbytes, 0, readbytes.Length);
 
-                                string rData = BitConverter.ToString(readbytes, 0, readbytes2);
-                                // The ASCII text built here is never used. Receipt data is
-                                // returned as the hex string rData.
-                                String responsedata2 = System.Text.Encoding.ASCII.GetString(readbytes);
+                                string rData = BitConverter.ToString(readbytes, 0, readcount);
 
                                 if (logaktiv)
                                 {
@@ -525,16 +513,15 @@ namespace TalleRel
                                         Logging(BitConverter.ToString(sendbytes2));
                                     }
 
-                                    weiterbutton = false;
+                                    weiter = false;
                                 }
                                 // The error code is byte 3 of the message, characters 9 and 10 of
                                 // the hex string. A message shorter than 4 bytes makes Substring
                                 // throw an exception that is not caught here.
                                 if (rData.Substring(0, 5) == "06-1E")//Fehlercodes
                                 {
-                                    string tmpcode = "";
-                                    tmpcode = rData.Substring(9, 2);
-                                    switch (tmpcode)
+                                    string fehlercode = rData.Substring(9, 2);
+                                    switch (fehlercode)
                                     {
                                         case "6C":
                                             returnmessage = "FEHLER Abbruch durch Kunden!";
@@ -573,7 +560,7 @@ namespace TalleRel
 
                                         default:
                                             kassenbelegtext = "";
-                                            returnmessage = "FEHLER Fehlercode: " + tmpcode;
+                                            returnmessage = "FEHLER Fehlercode: " + fehlercode;
                                             break;
                                     }
 
@@ -626,7 +613,7 @@ namespace TalleRel
                                         }
                                     }
 
-                                    weiterbutton = false;
+                                    weiter = false;
                                 }
                             }
                         }
@@ -725,7 +712,7 @@ namespace TalleRel
                             }
                         }
 
-                    } while (difference.TotalSeconds < 140 && weiterbutton != false);
+                    } while (difference.TotalSeconds < 140 && weiter != false);
                 }
                 catch (ArgumentNullException err)
                 {
@@ -788,10 +775,10 @@ namespace TalleRel
 
             bool norecipte = false;
 
-            string passwstr1 = "0x" + RecipeNos.Substring(0, 2);
-            string passwstr2 = "0x" + RecipeNos.Substring(2, 2);
-            byte recipteNos1 = Convert.ToByte(passwstr1, 16);
-            byte recipteNos2 = Convert.ToByte(passwstr2, 16);
+            string belegnrstr1 = "0x" + RecipeNos.Substring(0, 2);
+            string belegnrstr2 = "0x" + RecipeNos.Substring(2, 2);
+            byte recipteNos1 = Convert.ToByte(belegnrstr1, 16);
+            byte recipteNos2 = Convert.ToByte(belegnrstr2, 16);
 
             if (isconnected)
             {
@@ -819,8 +806,6 @@ namespace TalleRel
                     byte[] concatarray = sendbytesstart.Concat(sendbytes).ToArray();
 
                     stream = client.GetStream();
-
-                    string stringdata = BitConverter.ToString(concatarray);
 
                     try
                     {
@@ -869,18 +854,17 @@ namespace TalleRel
                     }
 
                     byte[] readbytes = new Byte[128];
-                    String responsedata = String.Empty;
 
-                    bool weiterbutton = true;
+                    bool weiter = true;
 
-                    if (stream.DataAvailable && weiterbutton != false)
+                    if (stream.DataAvailable && weiter != false)
                     {
                         readbytes = new Byte[128];
 
                         // Only the 3-byte acknowledgment; a message sent with it is left for the loop.
-                        Int32 readbytes2 = stream.Read(readbytes, 0, 3);
+                        Int32 readcount = stream.Read(readbytes, 0, 3);
 
-                        string rData = BitConverter.ToString(readbytes, 0, readbytes2);
+                        string rData = BitConverter.ToString(readbytes, 0, readcount);
 
                         if (logaktiv)
                         {
@@ -889,7 +873,7 @@ namespace TalleRel
                         if (rData.Substring(0, 5) != "80-00")
                         {
                             returnmessage = "FEHLER Stornoanforderung fehlerhaft!";
-                            weiterbutton = false;
+                            weiter = false;
                             if (logaktiv)
                             {
                                 Logging(returnmessage);
@@ -906,7 +890,7 @@ namespace TalleRel
                     }
                     else
                     {
-                        // Unlike Zahlung, a missing first reply leaves weiterbutton set, so the
+                        // Unlike Zahlung, a missing first reply leaves weiter set, so the
                         // loop below still listens for late messages.
                         returnmessage = "FEHLER Keine Daten vorhanden!";
                     }
@@ -921,14 +905,13 @@ namespace TalleRel
 
                         if (stream.DataAvailable)
                         {
-                            if (weiterbutton)
+                            if (weiter)
                             {
                                 readbytes = new Byte[2048];
 
-                                Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
+                                Int32 readcount = stream.Read(readbytes, 0, readbytes.Length);
 
-                                string rData = BitConverter.ToString(readbytes, 0, readbytes2);
-                                String responsedata2 = System.Text.Encoding.ASCII.GetString(readbytes);
+                                string rData = BitConverter.ToString(readbytes, 0, readcount);
 
                                 if (logaktiv)
                                 {
@@ -1013,14 +996,13 @@ namespace TalleRel
                                         Logging(BitConverter.ToString(sendbytes2));
                                     }
 
-                                    weiterbutton = false;
+                                    weiter = false;
                                 }
                                 // As in Zahlung, the error message is acknowledged with 80-00-00.
                                 if (rData.Substring(0, 5) == "06-1E")//Fehlercodes
                                 {
-                                    string tmpcode = "";
-                                    tmpcode = rData.Substring(9, 2);
-                                    switch (tmpcode)
+                                    string fehlercode = rData.Substring(9, 2);
+                                    switch (fehlercode)
                                     {
                                         case "6C":
                                             returnmessage = "FEHLER Abbruch durch Kunden!";
@@ -1053,7 +1035,7 @@ namespace TalleRel
 
                                         default:
                                             kassenbelegtext = "";
-                                            returnmessage = "FEHLER Fehlercode: " + tmpcode;
+                                            returnmessage = "FEHLER Fehlercode: " + fehlercode;
                                             break;
                                     }
 
@@ -1073,7 +1055,7 @@ namespace TalleRel
                                         Logging(BitConverter.ToString(sendbytes2));
                                     }
 
-                                    weiterbutton = false;
+                                    weiter = false;
                                 }
                             }
                         }
@@ -1167,7 +1149,7 @@ namespace TalleRel
                             }
                         }
 
-                    } while (difference.TotalSeconds < 140 && weiterbutton != false);
+                    } while (difference.TotalSeconds < 140 && weiter != false);
                 }
                 catch (ArgumentNullException err)
                 {
@@ -1250,8 +1232,6 @@ namespace TalleRel
                     // Send the message to the connected TcpServer. 
                     stream.Write(sendbytes, 0, sendbytes.Length);
 
-                    string stringdata = BitConverter.ToString(sendbytes);
-
                     if (logaktiv)
                     {
                         Logging(MaskedHex(sendbytes, 3));
@@ -1259,14 +1239,12 @@ namespace TalleRel
 
                     returnmessage = "FEHLER Tagesabschluss beginnt";
                     DateTime starttime = DateTime.Now;
-                    starttime = DateTime.Now;
 
                     TimeSpan difference;
 
                     byte[] readbytes = new Byte[256];
-                    String responsedata = String.Empty;
 
-                    bool weiterbutton = true;
+                    bool weiter = true;
 
                     do
                     {
@@ -1276,19 +1254,18 @@ namespace TalleRel
                         // not only the recognised ones.
                         if (stream.DataAvailable)
                         {
-                            if (weiterbutton)
+                            if (weiter)
                             {
                                 readbytes = new Byte[2048];
 
-                                Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
+                                Int32 readcount = stream.Read(readbytes, 0, readbytes.Length);
 
-                                string rData = BitConverter.ToString(readbytes, 0, readbytes2);
+                                string rData = BitConverter.ToString(readbytes, 0, readcount);
                                 if (logaktiv)
                                 {
                                     Logging(rData);
                                 }
 
-                                String responsedata2 = System.Text.Encoding.ASCII.GetString(readbytes);
                                 returnmessage = "FEHLER Tagesabschluss läuft";
                                 if (rData.Substring(0, 5) == "06-D3")//Beleg
                                 {
@@ -1317,7 +1294,7 @@ namespace TalleRel
                                 }
                                 if (rData.Substring(0, 5) == "06-0F")//Abschluss
                                 {
-                                    weiterbutton = false;
+                                    weiter = false;
                                     if (logaktiv)
                                     {
                                         Logging("TAGESABSCHLUSS - ENDE");
@@ -1330,15 +1307,14 @@ namespace TalleRel
                                 sendbytes2[2] = 0x00;
 
                                 stream.Write(sendbytes2, 0, sendbytes2.Length);
-                                stringdata = BitConverter.ToString(sendbytes2);
                                 if (logaktiv)
                                 {
-                                    Logging(stringdata);
+                                    Logging(BitConverter.ToString(sendbytes2));
                                 }
                             }
                         }
 
-                    } while (difference.TotalSeconds < 40 && weiterbutton != false);
+                    } while (difference.TotalSeconds < 40 && weiter != false);
                 }
                 catch (Exception err)
                 {
@@ -1397,8 +1373,6 @@ namespace TalleRel
                     // Send the message to the connected TcpServer. 
                     stream.Write(sendbytes, 0, sendbytes.Length);
 
-                    string stringdata = BitConverter.ToString(sendbytes);
-
                     if (logaktiv)
                     {
                         Logging(MaskedHex(sendbytes, 3));
@@ -1406,14 +1380,12 @@ namespace TalleRel
 
                     returnmessage = "FEHLER Belegwiederholung beginnt";
                     DateTime starttime = DateTime.Now;
-                    starttime = DateTime.Now;
 
                     TimeSpan difference;
 
                     byte[] readbytes = new Byte[256];
-                    String responsedata = String.Empty;
 
-                    bool weiterbutton = true;
+                    bool weiter = true;
 
                     do
                     {
@@ -1421,19 +1393,18 @@ namespace TalleRel
 
                         if (stream.DataAvailable)
                         {
-                            if (weiterbutton)
+                            if (weiter)
                             {
                                 readbytes = new Byte[2048];
 
-                                Int32 readbytes2 = stream.Read(readbytes, 0, readbytes.Length);
+                                Int32 readcount = stream.Read(readbytes, 0, readbytes.Length);
 
-                                string rData = BitConverter.ToString(readbytes, 0, readbytes2);
+                                string rData = BitConverter.ToString(readbytes, 0, readcount);
                                 if (logaktiv)
                                 {
                                     Logging(rData);
                                 }
 
-                                String responsedata2 = System.Text.Encoding.ASCII.GetString(readbytes);
                                 returnmessage = "FEHLER Belegwiederholung läuft";
                                 if (rData.Substring(0, 5) == "06-D3")//Beleg
                                 {
@@ -1443,7 +1414,7 @@ namespace TalleRel
                                 if (rData.Substring(0, 5) == "06-0F")//Abschluss
                                 {
                                     returnmessage = "FEHLER Belegwiederholung fertig";                                    
-                                    weiterbutton = false;
+                                    weiter = false;
                                 }
 
                                 byte[] sendbytes2 = new byte[3];
@@ -1452,15 +1423,14 @@ namespace TalleRel
                                 sendbytes2[2] = 0x00;
 
                                 stream.Write(sendbytes2, 0, sendbytes2.Length);
-                                stringdata = BitConverter.ToString(sendbytes2);
                                 if (logaktiv)
                                 {
-                                    Logging(stringdata);
+                                    Logging(BitConverter.ToString(sendbytes2));
                                 }
                             }
                         }
 
-                    } while (difference.TotalSeconds < 20 && weiterbutton != false);
+                    } while (difference.TotalSeconds < 20 && weiter != false);
                 }
                 catch (Exception err)
                 {
@@ -1512,8 +1482,6 @@ namespace TalleRel
                 sendbytes[0] = 0x06;
                 sendbytes[1] = 0x02;
                 sendbytes[2] = 0x00;
-
-                var stringdata = BitConverter.ToString(sendbytes);
 
                 try
                 {
@@ -1630,7 +1598,7 @@ namespace TalleRel
         {
             // Rounds to two places with midpoint away from zero before scaling, so 0.005 becomes 1
             // cent and not 0.
-            int var = (int)(decimal.Round(value, 2, MidpointRounding.AwayFromZero)
+            int cent = (int)(decimal.Round(value, 2, MidpointRounding.AwayFromZero)
                             * 100);
 
             byte[] data = new byte[6];
@@ -1639,10 +1607,10 @@ namespace TalleRel
             // next digit in the high nibble, working from the right.
             for (int i = 0; i < data.Length; i++)
             {
-                data[i] = (byte)(var % 10);
-                var /= 10;
-                data[i] |= (byte)((var % 10) << 4);
-                var /= 10;
+                data[i] = (byte)(cent % 10);
+                cent /= 10;
+                data[i] |= (byte)((cent % 10) << 4);
+                cent /= 10;
             }
 
             // Digits were built least significant first, so the array is reversed to put the most
