@@ -130,7 +130,7 @@ namespace Solnetec.LocationManager
                             {
                                 s.Background = _StecknadelHintergrundFarbe;
                                 s.Foreground = _StecknadelTextFarbe;
-                                if (s.Content.ToString() == nr.ToString()) // Nummer entspricht ausgewählte Nr von Datagrid
+                                if (s.Content.ToString() == nr) // Nummer entspricht ausgewählte Nr von Datagrid
                                 {
                                     s.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.DarkRed);
                                     s.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
@@ -458,13 +458,13 @@ namespace Solnetec.LocationManager
             //zahlenformat festlegen -> ohne wäre falsch
             System.Globalization.CultureInfo culture = new System.Globalization.CultureInfo("en-US", false);
 
-            int anzahl = (from wp in waypointlist select wp).Count();
+            int anzahl = waypointlist.Count;
             string querystring = "";
             int wpindex = 0;
 
             // The home point is added as wp.0 only if both coordinates are set. It then shifts all
             // further indices by one, while anzahl still counts only the list, so the vwp rule
-            // above works on the shifted index.
+            // below works on the shifted index.
             if ((heimlat != 0) & (heimlon != 0))
             {
                 querystring = querystring + "wp." + wpindex.ToString() + "=" + heimlat.ToString(culture.NumberFormat) + "," + heimlon.ToString(culture.NumberFormat) + "&";
@@ -563,12 +563,11 @@ namespace Solnetec.LocationManager
                              // default unit in kilometres.
                              TBRouteninfo.Text = TBRouteninfo.Text + "Entfernung KM: " + Convert.ToString(Math.Round(route.TravelDistance)) + System.Environment.NewLine;
 
-                             double minuten = 0;
                              string fahrtdauer = "";
                              // TravelDuration comes in seconds and is rounded to whole minutes.
                              // Example: 4530 s -> 75.5 -> 76 min (Math.Round rounds the .5 to
                              // even) -> "1:16".
-                             minuten = Math.Round(route.TravelDuration / 60, 0);
+                             double minuten = Math.Round(route.TravelDuration / 60, 0);
 
                              if (minuten < 60)
                              {
@@ -583,10 +582,8 @@ namespace Solnetec.LocationManager
                              }
                              else
                              {
-                                 double std = 0;
-                                 std = Math.Floor(minuten / 60);
-                                 double reststd = 0;
-                                 reststd = minuten - (std * 60);
+                                 double std = Math.Floor(minuten / 60);
+                                 double reststd = minuten - (std * 60);
 
                                  if (reststd < 10)
                                  {
@@ -1042,7 +1039,6 @@ namespace Solnetec.LocationManager
             {
 
                 var cellsPresenter = GetVisualChild<DataGridCellsPresenter>(row);
-                ;
                 #region stecknadel im Bild färben
 
                 //bestehende Stecknadle urspründliche Farbe geben
@@ -1072,7 +1068,7 @@ namespace Solnetec.LocationManager
                 System.Windows.Controls.DataGridCell pReihung = cellsPresenter.ItemContainerGenerator.ContainerFromIndex(0) as System.Windows.Controls.DataGridCell;
 
                 string selectednummer = ((TextBlock)nrcell.Content).Text;
-                string selectedname = ((TextBlock)pName.Content).Text; ;
+                string selectedname = ((TextBlock)pName.Content).Text;
 
                 foreach (OrtsInfo selectedrow in Orte)
                 {
@@ -1081,7 +1077,7 @@ namespace Solnetec.LocationManager
                     // A row is matched by pin number and name together, because every place
                     // without coordinates keeps StecknadelId 0, and the number alone would hit all
                     // of them.
-                    if ((nr.ToString() == selectednummer.ToString()) && (selectedrow.Name == selectedname.ToString()))
+                    if ((nr.ToString() == selectednummer) && (selectedrow.Name == selectedname))
                     {
                         //Fahrer und Reihung ändern
                         #region Fahrer und Reihung auslesen
@@ -1145,7 +1141,7 @@ namespace Solnetec.LocationManager
 
             // Distinct on the anonymous type compares the Fahrer value, so each driver appears
             // once, in the order of Orte. The reflection loop reads that single property.
-            foreach (var F in (Orte.Select(O => new { Fahrer = O.Fahrer.ToString() }).Distinct()).ToArray())
+            foreach (var F in (Orte.Select(O => new { Fahrer = O.Fahrer }).Distinct()).ToArray())
             {
                 foreach (PropertyInfo p in F.GetType().GetProperties())
                 {
@@ -1183,16 +1179,11 @@ namespace Solnetec.LocationManager
             Orte.Sort((p1, p2) => p1.Fahrer.CompareTo(p2.Fahrer) == 0 ? (p1.Reihung.CompareTo(p2.Reihung)) : p1.Fahrer.CompareTo(p2.Fahrer));
 
             string neuerfahrer = "";
-            byte r = 0;
-            byte g = 0;
-            byte b = 0;
-
-            r = 125;
-            g = 125;
-            b = 125;
+            byte r = 125;
+            byte g = 125;
+            byte b = 125;
 
             int anzahlfahrer = 0;
-            anzahlfahrer = 0;
 
             foreach (var O in Orte)
             {
@@ -1349,16 +1340,11 @@ namespace Solnetec.LocationManager
             Orte.Sort((p1, p2) => p1.Fahrer.CompareTo(p2.Fahrer) == 0 ? (p1.Reihung.CompareTo(p2.Reihung)) : p1.Fahrer.CompareTo(p2.Fahrer));
 
             string neuerfahrer = "";
-            byte r = 0;
-            byte g = 0;
-            byte b = 0;
-
-            r = 125;
-            g = 125;
-            b = 125;
+            byte r = 125;
+            byte g = 125;
+            byte b = 125;
 
             int anzahlfahrer = 0;
-            anzahlfahrer = 0;
 
             foreach (var O in Orte)
             {
@@ -1531,32 +1517,30 @@ namespace Solnetec.LocationManager
             Anwendungskontext NeuKontext = new Anwendungskontext();
             NeuKontext.Erzeuge<OrtsInfoManager>();
 
-            OrteListe Export = null;
             Orte.Sort((p1, p2) => p1.Fahrer.CompareTo(p2.Fahrer) == 0 ? (p1.Reihung.CompareTo(p2.Reihung)) : p1.Fahrer.CompareTo(p2.Fahrer));
-            Export = Orte;
             // The third argument to ErzeugeCsv is the driver to filter by. The empty string is
             // used for the export of all places.
-            string exportstring = Export.ErzeugeCsv(true, ";", "");
+            string exportstring = Orte.ErzeugeCsv(true, ";", "");
             StreamWriter sw1 = new StreamWriter(Path.Combine(NeuKontext.Pfad, "Dateien", "Orte_Export.csv"), false, System.Text.Encoding.UTF8);
             sw1.Write(exportstring);
             sw1.Close();
 
 
-            foreach (var F in (Orte.Select(O => new { Fahrer = O.Fahrer.ToString() }).Distinct()).ToArray())
+            foreach (var F in (Orte.Select(O => new { Fahrer = O.Fahrer }).Distinct()).ToArray())
             {
                 foreach (PropertyInfo p in F.GetType().GetProperties())
                 {
                     try
                     {
-                        string letter = p.GetValue(F).ToString();
+                        string fahrer = p.GetValue(F).ToString();
                         // Places without a driver are only exported to the overall file.
-                        if (letter.Length > 0)
+                        if (fahrer.Length > 0)
                         {
-                            string exportstring2 = Export.ErzeugeCsv(true, ";", letter);
+                            string exportstring2 = Orte.ErzeugeCsv(true, ";", fahrer);
                             // The driver name goes straight into the file name. Characters that
                             // are not allowed in a path make StreamWriter throw, and that export
                             // is skipped without a message.
-                            StreamWriter sw = new StreamWriter(Path.Combine(NeuKontext.Pfad, "Dateien", "Orte_Export_" + letter + ".csv"), false, System.Text.Encoding.UTF8);
+                            StreamWriter sw = new StreamWriter(Path.Combine(NeuKontext.Pfad, "Dateien", "Orte_Export_" + fahrer + ".csv"), false, System.Text.Encoding.UTF8);
                             sw.Write(exportstring2);
                             sw.Close();
                         }
